@@ -1,0 +1,8 @@
+namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
+
+/// <summary>Provider-native input for <c>StripeGate.RefundAsync</c> — maps the panel refund request onto a Stripe refund.</summary>
+internal sealed record StripeRefundInstruction(
+    string PaymentIntentId,
+    long Amount,
+    string SessionId,
+    string? IdempotencyKey = null);
