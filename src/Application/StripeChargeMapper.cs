@@ -68,7 +68,7 @@ internal static class StripeChargeMapper
             StoredChargeOutcome.Paid,
             TransactionId: intent.Id,
             AmountMinor: money.AmountMinor,
-            MinorScale: money.CurrencyNumeric);
+            Currency: money.CurrencyNumeric);
     }
 
     private static StoredChargeResult AwaitingPayer(StripePaymentIntent intent, ILogger logger)
@@ -82,7 +82,7 @@ internal static class StripeChargeMapper
 
         return new StoredChargeResult(
             StoredChargeOutcome.RequiresAction,
-            RedirectUrl: intent.ActionUrl);
+            ActionUrl: intent.ActionUrl);
     }
 
     private static StoredChargeResult AfterAttempt(StripePaymentIntent intent, ILogger logger)
@@ -92,7 +92,7 @@ internal static class StripeChargeMapper
             case StripePaymentError.None:
                 return Hold(intent, logger, NoReason);
 
-            // Unlike AwaitingPayer, this result carries no RedirectUrl.
+            // Unlike AwaitingPayer, this result carries no ActionUrl.
             case StripePaymentError.AuthenticationRequired:
                 // The payer has to authenticate before the charge can go through.
                 return new StoredChargeResult(StoredChargeOutcome.RequiresAction);

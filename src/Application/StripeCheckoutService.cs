@@ -221,7 +221,7 @@ internal sealed class StripeCheckoutService
     private static PaymentRefundResult ToRefundResult(StripeRefund refund) => refund.Status switch
     {
         StripeRefundStatus.Succeeded => PaymentRefundResult.Completed(refund.Id),
-        StripeRefundStatus.Failed or StripeRefundStatus.Cancelled => PaymentRefundResult.Failed(refund.Id),
+        StripeRefundStatus.Failed or StripeRefundStatus.Canceled => PaymentRefundResult.Failed(refund.Id),
         _ => PaymentRefundResult.Pending(refund.Id)
     };
 

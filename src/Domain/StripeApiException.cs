@@ -5,6 +5,16 @@ namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 
 public sealed partial class StripeApiException : Exception
 {
+    /// <summary>Names the kind of failure, the HTTP status (0 when none) and Stripe's error type and code.</summary>
+    internal StripeApiException(StripeFailureKind kind, int httpStatus, string? errorType, string? errorCode)
+        : base($"Stripe request failed: {kind}, HTTP {httpStatus}, type {errorType ?? "none"}, code {errorCode ?? "none"}.")
+    {
+        Kind = kind;
+        HttpStatus = httpStatus;
+        ErrorType = errorType;
+        ErrorCode = errorCode;
+    }
+
     internal StripeFailureKind Kind { get; }
 
     public int HttpStatus { get; }

@@ -6,16 +6,16 @@ namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 /// <param name="AmountMinor">
 /// In the smallest currency unit, when the event carries it; otherwise <c>null</c>.
 /// </param>
-/// <param name="Currency">ISO 4217 alpha-3 as sent.</param>
+/// <param name="MaskingCurrencyNumeric">ISO 4217 numeric, looked up from the alpha-3 sent.</param>
 internal sealed record StripeWebhookOutcome(
     StripeSignatureVerdict Verdict,
     StripeEventKind Kind,
-    string? EventId,
-    string? SessionId,
-    string? PaymentIntentId,
-    string? OrderNumber,
-    long? AmountMinor,
-    string? Currency)
+    string? EventId = null,
+    string? SessionId = null,
+    string? PaymentIntentId = null,
+    string? ClientReferenceId = null,
+    long? AmountMinor = null,
+    string? MaskingCurrencyNumeric = null)
 {
     /// <summary>An outcome that is not actionable in any way but the status answered.</summary>
     public static StripeWebhookOutcome Refused(StripeSignatureVerdict verdict) => new(
@@ -24,7 +24,7 @@ internal sealed record StripeWebhookOutcome(
         EventId: null,
         SessionId: null,
         PaymentIntentId: null,
-        OrderNumber: null,
+        ClientReferenceId: null,
         AmountMinor: null,
-        Currency: null);
+        MaskingCurrencyNumeric: null);
 }

@@ -22,21 +22,21 @@ internal static class StripePaymentIntentReader
 
     /// <summary>
     /// An object passed as error takes precedence over the intent's own last_payment_error. With
-    /// neither, Refusal is UnableToCharge whatever the status, so read it together with the status.
+    /// neither, Error is None whatever the status, so read it together with the status.
     /// </summary>
     public static StripePaymentIntent FromJson(JsonElement element, JsonElement error = default)
     {
         var id = StripeJson.RequiredId(element);
         var lastError = StripeJson.Object(element, "last_payment_error");
         var problem = error.ValueKind == JsonValueKind.Object ? error : lastError;
-        // Refusal is classified from both codes, while ErrorCode keeps only the first.
+        // Error is classified from both codes, while ErrorCode keeps only the first.
         var rawCode = StripeErrorCodes.Read(StripeJson.String(problem, "code"));
         var rawDecline = StripeErrorCodes.Read(StripeJson.String(problem, "decline_code"));
         var refusal = problem.ValueKind == JsonValueKind.Object
             ? StripeRefusalCodes.Classify(rawCode, rawDecline)
-            : StripePaymentError.UnableToCharge;
+            : StripePaymentError.None;
 
-        // NextActionUrl stays null unless next_action holds a redirect_to_url object.
+        // ActionUrl stays null unless next_action holds a redirect_to_url object.
         var nextAction = StripeJson.Object(StripeJson.Object(element, "next_action"), "redirect_to_url");
 
         return new StripePaymentIntent(
@@ -45,10 +45,10 @@ internal static class StripePaymentIntentReader
             AmountReceived: StripeJson.Long(element, "amount_received"),
             Currency: StripeJson.String(element, "currency"),
             CustomerId: StripeJson.String(element, "customer"),
-            HostChargeKey: StripeJson.String(StripeJson.Object(element, "metadata"), "hostChargeKey"),
-            Refusal: refusal,
+            ChargeKey: StripeJson.String(StripeJson.Object(element, "metadata"), "hostChargeKey"),
+            Error: refusal,
             ErrorCode: rawCode,
-            NextActionUrl: StripeJson.String(nextAction, "url"));
+            ActionUrl: StripeJson.String(nextAction, "url"));
     }
 
     /// <summary>
