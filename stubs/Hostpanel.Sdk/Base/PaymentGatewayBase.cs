@@ -13,9 +13,6 @@ public abstract class PaymentGatewayBase
     /// <summary>Keeps the plug-in's id, settings and logger.</summary>
     protected PaymentGatewayBase(string pluginId, IConfiguration configuration, ILogger logger)
     {
-        ArgumentException.ThrowIfNullOrEmpty(pluginId);
-        ArgumentNullException.ThrowIfNull(configuration);
-        ArgumentNullException.ThrowIfNull(logger);
         _configuration = configuration;
     }
 
