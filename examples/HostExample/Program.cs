@@ -106,12 +106,12 @@ Show("10 saved SEPA account", account);
 
 await gateway.SetDefaultMethodAsync(customer, account.Method!.MethodRef, ct);
 Show("12 default set to", account.Method.MethodRef);
-foreach (var method in await gateway.ListMethodsAsync(customer, ct))
+var methods = await gateway.ListMethodsAsync(customer, ct);
+foreach (var method in methods)
 {
     Show("11 saved method", method);
 }
 
-var methods = await gateway.ListMethodsAsync(customer, ct);
 StoredChargeInstruction Charge(string methodRef, string key, string? returnUrl = ReturnUrl) => new()
 {
     CustomerRef = customer, MethodRef = methodRef, AmountMinor = 1500, Currency = currency,

@@ -521,7 +521,7 @@ public sealed class StripeStandInHandler : HttpMessageHandler
             throw BadRequest("The search query cannot be read.");
         }
 
-        return List(Of(type).Where(o => clauses.All(clause => clause.Value.Length > 0 && (clause.Groups[2].Success
+        return List(Of(type).Where(o => clauses.All(clause => (clause.Groups[2].Success
             ? Text(o["metadata"] as JsonObject, clause.Groups[2].Value)
             : Text(o, clause.Groups[1].Value)) == clause.Groups[3].Value)), query);
     }
