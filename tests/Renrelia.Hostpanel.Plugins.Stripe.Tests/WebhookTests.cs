@@ -3,6 +3,7 @@ using System.Text;
 using Hostpanel.Sdk.Plugins.Endpoints;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Stripe.Infrastructure.Json;
 
 namespace Renrelia.Hostpanel.Plugins.Stripe.Tests;
 
@@ -93,6 +94,20 @@ public sealed class WebhookTests
         var (body, signature) = harness.Stripe.Webhook("customer.created", customer, Harness.WebhookSecret);
 
         Assert.Equal(new PluginReply(200), await harness.Gateway.HandleAsync(Call(body, signature), default));
+    }
+
+    [Theory]
+    [InlineData("paid", nameof(StripeEventKind.SessionPaid))]
+    [InlineData("no_payment_required", nameof(StripeEventKind.SessionPaid))]
+    [InlineData("unpaid", nameof(StripeEventKind.SessionPaymentPending))]
+    public void ReadsACompletedSessionByItsPaymentStatus(string paymentStatus, string expected)
+    {
+        var body = Encoding.UTF8.GetBytes(
+            $"{{\"id\":\"evt_1\",\"type\":\"checkout.session.completed\",\"data\":{{\"object\":{{\"id\":\"cs_1\",\"payment_status\":\"{paymentStatus}\"}}}}}}");
+
+        var outcome = new StripeEventReader().Read(body, StripeSignatureVerdict.Valid);
+
+        Assert.Equal(Enum.Parse<StripeEventKind>(expected), outcome.Kind);
     }
 
     private static PluginCall Call(byte[] body, string signature) => new(body, [new("Stripe-Signature", signature)]);

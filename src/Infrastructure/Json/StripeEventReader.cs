@@ -40,7 +40,8 @@ internal sealed class StripeEventReader : IStripeEventReader
         {
             // The immediate okay and the async okay are the same fact, so they read the same way.
             "checkout.session.completed" => ReadSession(verdict, eventId, payload,
-                StripeCheckoutSessionReader.ParsePaymentStatus(StripeJson.String(payload, "payment_status")) == StripePaymentStatus.Paid
+                StripeCheckoutSessionReader.ParsePaymentStatus(StripeJson.String(payload, "payment_status"))
+                    is StripePaymentStatus.Paid or StripePaymentStatus.NoPaymentRequired
                     ? StripeEventKind.SessionPaid
                     : StripeEventKind.SessionPaymentPending),
             "checkout.session.async_payment_succeeded" => ReadSession(verdict, eventId, payload, StripeEventKind.SessionPaid),
