@@ -52,7 +52,7 @@ internal sealed class StripeCheckoutService
         var orderNumber = StripeText.Truncate(instruction.OrderNumber, MaxReferenceLength);
         var description = StripeText.Truncate(
             string.IsNullOrWhiteSpace(instruction.Description) ? "Order " + orderNumber : instruction.Description.Trim(),
-            250);
+            StripeLineItems.MaxNameLength);
 
         var lines = StripeLineItems.Choose(instruction.Lines, description, amount, currency);
         // A customer is attached only when saving the payment method was asked for and the

@@ -71,7 +71,7 @@ public sealed class StripePaymentGateway
 
     /// <summary>ISO 4217 numeric code of the configured currency; "000" when it is unknown.</summary>
     public string CurrencyCode
-        => StripeCurrency.TryGetNumeric(ConfiguredAlpha(), out var numeric) ? numeric : "000";
+        => StripeCurrency.TryGetNumeric(ConfiguredAlpha(), out var numeric) ? numeric : StripeCurrency.UnknownNumeric;
 
     /// <summary>
     /// In multi-currency mode, any numeric code the currency table knows is accepted. Otherwise
@@ -302,6 +302,6 @@ public sealed class StripePaymentGateway
     {
         // Blank or whitespace-only reads as USD, and case is normalised, e.g. " eur " gives "EUR".
         var configured = GetConfig("currency")?.Trim();
-        return string.IsNullOrEmpty(configured) ? "USD" : configured.ToUpperInvariant();
+        return string.IsNullOrEmpty(configured) ? StripeCurrency.DefaultAlpha : configured.ToUpperInvariant();
     }
 }

@@ -105,7 +105,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
 
         var element = await _transport.SendAsync(
             HttpMethod.Get,
-            "/v1/customers/" + customerId,
+            CustomersPath + "/" + customerId,
             null,
             null,
             ct);
@@ -130,7 +130,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
 
         var element = await _transport.SendAsync(
             HttpMethod.Post,
-            "/v1/customers/" + customerId,
+            CustomersPath + "/" + customerId,
             form,
             null,
             ct);
@@ -209,7 +209,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
 
         var element = await _transport.SendAsync(
             HttpMethod.Get,
-            "/v1/payment_methods/" + methodId,
+            MethodsPath + "/" + methodId,
             null,
             null,
             ct);
@@ -254,7 +254,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
         // would send no body at all.
         var element = await _transport.SendAsync(
             HttpMethod.Post,
-            "/v1/payment_methods/" + methodId + "/detach",
+            MethodsPath + "/" + methodId + "/detach",
             Array.Empty<KeyValuePair<string, string>>(),
             null,
             ct);
@@ -350,7 +350,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
             new("return_url", instruction.ReturnUrl),
         };
 
-        var path = "/v1/payment_intents/" + instruction.IntentId + "/confirm";
+        var path = IntentsPath + "/" + instruction.IntentId + "/confirm";
 
         var reply = await _transport.ExchangeAsync(
             HttpMethod.Post,
