@@ -49,11 +49,11 @@ internal static class StripeMethodTypes
     /// </summary>
     public static StripePaymentMethodType Parse(string word)
     {
-        foreach (var (value, id) in Words)
+        foreach (var (type, typeWord) in Words)
         {
-            if (string.Equals(word, id, StringComparison.Ordinal))
+            if (string.Equals(word, typeWord, StringComparison.Ordinal))
             {
-                return value;
+                return type;
             }
         }
 

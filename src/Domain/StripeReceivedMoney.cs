@@ -37,14 +37,14 @@ internal sealed record StripeReceivedMoney(long AmountMinor, string CurrencyNume
         // A null from the conversion is rejected the same way as a missing amount.
         var amount = stripeAmount is { } value ? StripeAmount.ToMinorUnits(value, currency) : null;
 
-        if (amount is not { } decimalsKnown || decimalsKnown <= 0)
+        if (amount is not { } amountMinor || amountMinor <= 0)
         {
             rejection = AmountNotPositive;
             return false;
         }
 
         // The numeric code comes from the lookup, not from the caller's currency text.
-        money = new StripeReceivedMoney(decimalsKnown, numeric);
+        money = new StripeReceivedMoney(amountMinor, numeric);
         return true;
     }
 }

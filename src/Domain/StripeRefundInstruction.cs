@@ -1,6 +1,6 @@
 namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 
-/// <summary>Provider-native input for <c>StripeGate.RefundAsync</c> — maps the panel refund request onto a Stripe refund.</summary>
+/// <summary>Provider-native input for <c>IStripeApi.CreateRefundAsync</c> — maps the panel refund request onto a Stripe refund.</summary>
 internal sealed record StripeRefundInstruction(
     string PaymentIntentId,
     long Amount,

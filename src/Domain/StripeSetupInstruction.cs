@@ -2,7 +2,7 @@ using Renrelia.Hostpanel.Plugins.Stripe.Domain.Enums;
 
 namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 
-/// <summary>Provider-native input for <c>StripeGate.StartSetupAsync</c>.</summary>
+/// <summary>Provider-native input for <c>IStripeStoredApi.CreateSetupSessionAsync</c>.</summary>
 internal sealed record StripeSetupInstruction(
     string CustomerId,
     string ReturnUrl,

@@ -6,7 +6,7 @@ namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 /// <param name="AmountMinor">
 /// In the smallest currency unit, when the event carries it; otherwise <c>null</c>.
 /// </param>
-/// <param name="MaskingCurrencyNumeric">ISO 4217 numeric, looked up from the alpha-3 sent.</param>
+/// <param name="CurrencyNumeric">ISO 4217 numeric, looked up from the alpha-3 sent.</param>
 internal sealed record StripeWebhookOutcome(
     StripeSignatureVerdict Verdict,
     StripeEventKind Kind,
@@ -15,7 +15,7 @@ internal sealed record StripeWebhookOutcome(
     string? PaymentIntentId = null,
     string? ClientReferenceId = null,
     long? AmountMinor = null,
-    string? MaskingCurrencyNumeric = null)
+    string? CurrencyNumeric = null)
 {
     /// <summary>An outcome that is not actionable in any way but the status answered.</summary>
     public static StripeWebhookOutcome Refused(StripeSignatureVerdict verdict) => new(
@@ -26,5 +26,5 @@ internal sealed record StripeWebhookOutcome(
         PaymentIntentId: null,
         ClientReferenceId: null,
         AmountMinor: null,
-        MaskingCurrencyNumeric: null);
+        CurrencyNumeric: null);
 }

@@ -73,7 +73,7 @@ internal sealed class StripeEventReader : IStripeEventReader
             : null;
         // Null whenever TryGetNumeric does not find the currency, including when the currency is
         // absent.
-        var maskingCurrency = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
+        var currencyNumeric = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
 
         return new StripeWebhookOutcome(
             verdict, kind, eventId,
@@ -81,7 +81,7 @@ internal sealed class StripeEventReader : IStripeEventReader
             PaymentIntentId: StripeJson.String(session, "payment_intent"),
             ClientReferenceId: StripeJson.String(session, "client_reference_id"),
             AmountMinor: amount,
-            MaskingCurrencyNumeric: maskingCurrency);
+            CurrencyNumeric: currencyNumeric);
     }
 
     /// <summary>
@@ -94,11 +94,11 @@ internal sealed class StripeEventReader : IStripeEventReader
         var amount = stripeAmount.HasValue && currency is not null
             ? StripeAmount.ToMinorUnits(stripeAmount.Value, currency)
             : null;
-        var maskingCurrency = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
+        var currencyNumeric = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
         return new StripeWebhookOutcome(verdict, StripeEventKind.RefundSucceeded, eventId,
             PaymentIntentId: StripeJson.String(charge, "payment_intent"),
             AmountMinor: amount,
-            MaskingCurrencyNumeric: maskingCurrency);
+            CurrencyNumeric: currencyNumeric);
     }
 
     /// <summary>
@@ -114,10 +114,10 @@ internal sealed class StripeEventReader : IStripeEventReader
         var amount = stripeAmount.HasValue && currency is not null
             ? StripeAmount.ToMinorUnits(stripeAmount.Value, currency)
             : null;
-        var maskingCurrency = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
+        var currencyNumeric = StripeCurrency.TryGetNumeric(currency, out var numeric) ? numeric : null;
         return new StripeWebhookOutcome(verdict, kind, eventId,
             PaymentIntentId: paymentIntentId,
             AmountMinor: amount,
-            MaskingCurrencyNumeric: maskingCurrency);
+            CurrencyNumeric: currencyNumeric);
     }
 }

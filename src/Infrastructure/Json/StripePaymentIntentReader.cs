@@ -37,7 +37,7 @@ internal static class StripePaymentIntentReader
             : StripePaymentError.None;
 
         // ActionUrl stays null unless next_action holds a redirect_to_url object.
-        var nextAction = StripeJson.Object(StripeJson.Object(element, "next_action"), "redirect_to_url");
+        var redirect = StripeJson.Object(StripeJson.Object(element, "next_action"), "redirect_to_url");
 
         return new StripePaymentIntent(
             id,
@@ -48,7 +48,7 @@ internal static class StripePaymentIntentReader
             ChargeKey: StripeJson.String(StripeJson.Object(element, "metadata"), "hostChargeKey"),
             Error: refusal,
             ErrorCode: rawCode,
-            ActionUrl: StripeJson.String(nextAction, "url"));
+            ActionUrl: StripeJson.String(redirect, "url"));
     }
 
     /// <summary>
