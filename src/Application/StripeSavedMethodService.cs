@@ -130,7 +130,7 @@ internal sealed class StripeSavedMethodService
             context.CustomerRef);
 
         // Hosted mode: no client secret, and the payer is sent to setup.Url.
-        return new SaveMethodSession(setup.Id, global::Hostpanel.Sdk.Plugins.Enums.SaveMethodMode.Hosted, null, setup.Url);
+        return new SaveMethodSession(setup.Id, SaveMethodMode.Hosted, null, setup.Url);
     }
 
     public async Task<SavedMethodResult> CompleteSaveMethodAsync(
@@ -197,7 +197,7 @@ internal sealed class StripeSavedMethodService
             ToSavedMethod(method, customer.DefaultMethodId));
     }
 
-    public async Task<System.Collections.Generic.IReadOnlyList<SavedMethod>> ListMethodsAsync(
+    public async Task<IReadOnlyList<SavedMethod>> ListMethodsAsync(
         string customerRef,
         CancellationToken ct)
     {
@@ -293,8 +293,8 @@ internal sealed class StripeSavedMethodService
                 string.Equals(defaultMethodId, method.Id, StringComparison.Ordinal))
             {
                 Kind = method.Type == StripePaymentMethodType.Card
-                    ? global::Hostpanel.Sdk.Plugins.Enums.SavedMethodKind.Card
-                    : global::Hostpanel.Sdk.Plugins.Enums.SavedMethodKind.BankAccount,
+                    ? SavedMethodKind.Card
+                    : SavedMethodKind.BankAccount,
             };
     }
 

@@ -195,7 +195,7 @@ internal sealed class StripeStoredChargeService
         var result = StripeChargeMapper.Map(intent, _logger);
         // Only "requires action" with no page to send the payer to goes on to confirmation. Every
         // other outcome is returned as mapped.
-        if (result.Outcome != global::Hostpanel.Sdk.Plugins.Enums.StoredChargeOutcome.RequiresAction
+        if (result.Outcome != StoredChargeOutcome.RequiresAction
             || result.ActionUrl is not null)
         {
             return result;
@@ -225,7 +225,7 @@ internal sealed class StripeStoredChargeService
         var afterConfirm = StripeChargeMapper.Map(confirmed, _logger);
         // The intent exists and may still finish, so it is reported as pending rather than
         // declined.
-        if (afterConfirm.Outcome == global::Hostpanel.Sdk.Plugins.Enums.StoredChargeOutcome.RequiresAction
+        if (afterConfirm.Outcome == StoredChargeOutcome.RequiresAction
             && afterConfirm.ActionUrl is null)
         {
             _logger.LogWarning(

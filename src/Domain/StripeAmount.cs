@@ -14,16 +14,16 @@ internal static class StripeAmount
     /// Stripe takes these in hundredths although they have no decimals, so ISK 500 is sent as
     /// 50000.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> TwoDecimalOnStripe = new(
+    private static readonly HashSet<string> TwoDecimalOnStripe = new(
         new[] { "ISK", "UGX" },
-        System.StringComparer.OrdinalIgnoreCase);
+        StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// These keep their number but must be a multiple of 10: KWD 1230 passes and KWD 1235 throws.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> ThreeDecimalOnStripe = new(
+    private static readonly HashSet<string> ThreeDecimalOnStripe = new(
         new[] { "BHD", "JOD", "KWD", "OMR", "TND" },
-        System.StringComparer.OrdinalIgnoreCase);
+        StringComparer.OrdinalIgnoreCase);
 
     private const int TwoDecimalFactor = 100;
     private const int ThreeDecimalStep = 10;

@@ -115,7 +115,7 @@ internal sealed record StripeCheckoutOptions
         {
             return null;
         }
-        var kept = new string((value ?? string.Empty)
+        var kept = new string(value
             .Where(character => !RefusedSuffixCharacters.Contains(character) && !char.IsControl(character)).ToArray());
         // Trimming before the cut keeps leading spaces from using the 22 characters; trimming
         // after drops a space the cut leaves at the end.

@@ -39,7 +39,7 @@ internal static class StripeWebhookSignature
             return StripeSignatureVerdict.Missing;
         }
 
-        var timestamp = (string?)null;
+        string? timestamp = null;
         var signatures = new List<string>();
         // Elements without '=' are skipped, other schemes such as v0 are ignored, a repeated t
         // keeps the last value, and every v1 is kept so that any one of them can match.

@@ -401,7 +401,7 @@ internal sealed class StripeStoredClient : IStripeStoredApi
         {
             return Read(
                 reply.RequireSuccess(),
-                element => StripePaymentIntentReader.FromJson(element, default(JsonElement)));
+                element => StripePaymentIntentReader.FromJson(element));
         }
 
         var error = StripeJson.Object(reply.Body, "error");

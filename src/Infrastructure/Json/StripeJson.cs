@@ -40,7 +40,7 @@ internal static class StripeJson
            && value.ValueKind == JsonValueKind.Number
            && value.TryGetInt64(out var number)
             ? number
-            : (long?)null;
+            : null;
 
     /// <summary>
     /// The array a name holds, or an invalid element when it holds something else or nothing.

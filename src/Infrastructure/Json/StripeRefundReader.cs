@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain.Enums;
 

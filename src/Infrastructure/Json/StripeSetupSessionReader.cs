@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain;
 using Renrelia.Hostpanel.Plugins.Stripe.Domain.Enums;
 
