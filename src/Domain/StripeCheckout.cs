@@ -4,7 +4,15 @@ namespace Renrelia.Hostpanel.Plugins.Stripe.Domain;
 
 /// <summary>The processor-operational choices a retailer tunes beside the provider settings — the same
 /// value on the one-time, renewal and auto-tax-id paths, and part of the renewal's grouping key.</summary>
-internal sealed record StripeCheckoutOptions
+/// <remarks>
+/// The list is stored as passed. Record equality compares it by reference, so two options with
+/// equal method words can still be unequal; Fingerprint compares content.
+/// </remarks>
+internal sealed record StripeCheckoutOptions(
+    bool AutomaticTax,
+    StripeThreeDSecure ThreeDSecure,
+    string StatementDescriptorSuffix,
+    IReadOnlyList<string> PaymentMethodTypes)
 {
     /// <summary>
     /// Each of these characters is dropped from the suffix on its own, and the rest of the text is
@@ -29,50 +37,19 @@ internal sealed record StripeCheckoutOptions
         StatementDescriptorSuffix: null,
         PaymentMethodTypes: Array.Empty<string>());
 
-    /// <summary>
-    /// The list is stored as passed. Record equality compares it by reference, so two options with
-    /// equal method words can still be unequal; Fingerprint compares content.
-    /// </summary>
-    public StripeCheckoutOptions(
-        bool AutomaticTax,
-        StripeThreeDSecure ThreeDSecure,
-        string StatementDescriptorSuffix,
-        IReadOnlyList<string> PaymentMethodTypes)
-    {
-        this.AutomaticTax = AutomaticTax;
-        this.ThreeDSecure = ThreeDSecure;
-        this.StatementDescriptorSuffix = StatementDescriptorSuffix;
-        this.PaymentMethodTypes = PaymentMethodTypes;
-    }
-
     /// <summary>Whether the processor computes tax on the created session; the retailer registration is
     /// its own opt-in rule.</summary>
-    public bool AutomaticTax { get; init; }
+    public bool AutomaticTax { get; init; } = AutomaticTax;
 
     /// <summary>The authentication mode the retailer asked for; `Any` applies only where the card is
     /// authenticated on every attempt.</summary>
-    public StripeThreeDSecure ThreeDSecure { get; init; }
+    public StripeThreeDSecure ThreeDSecure { get; init; } = ThreeDSecure;
 
     /// <summary>The bounded, inert statement-descriptor suffix; null when there is none.</summary>
-    public string StatementDescriptorSuffix { get; init; }
+    public string StatementDescriptorSuffix { get; init; } = StatementDescriptorSuffix;
 
     /// <summary>The explicitly fixed payment methods; empty means the processor's dynamic method set.</summary>
-    public IReadOnlyList<string> PaymentMethodTypes { get; init; }
-
-    /// <summary>
-    /// Out parameters follow the constructor's order; keep the two in step.
-    /// </summary>
-    public void Deconstruct(
-        out bool AutomaticTax,
-        out StripeThreeDSecure ThreeDSecure,
-        out string StatementDescriptorSuffix,
-        out IReadOnlyList<string> PaymentMethodTypes)
-    {
-        AutomaticTax = this.AutomaticTax;
-        ThreeDSecure = this.ThreeDSecure;
-        StatementDescriptorSuffix = this.StatementDescriptorSuffix;
-        PaymentMethodTypes = this.PaymentMethodTypes;
-    }
+    public IReadOnlyList<string> PaymentMethodTypes { get; init; } = PaymentMethodTypes;
 
     /// <summary>The options from the persisted settings; malformed input folds to the default and
     /// unknown method words are refused rather than sent.</summary>
@@ -123,7 +100,7 @@ internal sealed record StripeCheckoutOptions
         // A suffix with no ASCII letter, such as "12345", becomes no suffix.
         return cleaned.Any(char.IsAsciiLetter) ? cleaned : null;
     }
-};
+}
 
 /// <summary>The composed checkout request.</summary>
 internal sealed record StripeCheckoutInstruction(
