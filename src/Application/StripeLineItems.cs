@@ -62,9 +62,9 @@ internal static class StripeLineItems
         var total = 0L;
         try
         {
-            foreach (var read in lines)
+            foreach (var line in lines)
             {
-                var item = TryRead(read, currency);
+                var item = TryRead(line, currency);
                 if (item is null)
                 {
                     return null;
